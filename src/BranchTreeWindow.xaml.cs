@@ -368,46 +368,15 @@ namespace ProjectDatabase
                 return;
             }
 
-            // === 1. Переименовываем папку ветви ===
-            string projectPath = Path.Combine(AppContext.BaseDirectory, "Projects");
-            string projectFolder = Path.Combine(projectPath, _project.Name);
-
-            string oldFolder = Path.Combine(projectFolder, oldName);
-            string newFolder = Path.Combine(projectFolder, newName);
-
+            // === 1–3. Папка ветви, файл рецептур и BranchName в нём ===
             try
             {
-                if (Directory.Exists(oldFolder))
-                {
-                    Directory.Move(oldFolder, newFolder);
-                }
+                BranchStorage.RenameBranchFolder(_project.Name, oldName, newName);
             }
             catch (Exception ex)
             {
                 MessageBox.Show($"Ошибка при переименовании папки:\n{ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
-            }
-
-            // === 2. Обновляем имя файла с рецептурой ===
-            string oldRecipesFile = Path.Combine(newFolder, $"{oldName}_recipes.json");
-            string newRecipesFile = Path.Combine(newFolder, $"{newName}_recipes.json");
-
-            if (File.Exists(oldRecipesFile))
-            {
-                File.Move(oldRecipesFile, newRecipesFile);
-            }
-
-            // === 3. Обновляем содержимое файла (BranchName) ===
-            if (File.Exists(newRecipesFile))
-            {
-                var recipes = ProjectRecipeStorage.LoadFromCustomPath(newRecipesFile);
-                foreach (var recipe in recipes)
-                {
-                    // Each recipe stores its branch name, so the stored records must match the
-                    // renamed file and folder.
-                    recipe.BranchName = newName; // ← обновляем
-                }
-                ProjectRecipeStorage.SaveToCustomPath(newRecipesFile, recipes);
             }
 
             // === 4. Переименовываем UI и сохраняем ветви ===
@@ -523,7 +492,7 @@ namespace ProjectDatabase
             // form is used when opening a branch's recipe window.
             var dummyProject = new Project { Name = _project.Name + "/" + branch.Name, Recipes = new List<RecipeData>() };
 
-            var editWindow = new AddEditRecipeWindow(dummyProject, recipeData, isNew: true)
+            var editWindow = new AddEditRecipeWindow(dummyProject, recipeData, isEditMode: true)
             {
                 Owner = this
             };

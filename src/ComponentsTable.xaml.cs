@@ -98,6 +98,15 @@ namespace ProjectDatabase
             }
         }
 
+        // Поднимаемся по визуальному дереву до первого предка типа T
+        private static T FindParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            var parent = System.Windows.Media.VisualTreeHelper.GetParent(child);
+            while (parent != null && parent is not T)
+                parent = System.Windows.Media.VisualTreeHelper.GetParent(parent);
+            return parent as T;
+        }
+
         /// <summary>
         /// Empty cells count as zero and the total row is skipped. Example: Phr 1.234 + 2.345 =
         /// 3.579 shows as 3.58. Mass is rounded to 3 places and cost to 1.

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using ProjectDatabase.Helpers;
 
 
 namespace ProjectDatabase
@@ -52,6 +53,9 @@ namespace ProjectDatabase
         /// </summary>
         public void ApplyProjectChanges(Project project, string newName, string tempCoverPath)
         {
+            // The main list's brushes keep cover files open; released first so the folder can be
+            // moved and the cover deleted.
+            ReleaseAllImageBrushes();
             try
             {
                 // === 0. Перевіряємо поточну назву ===============================
@@ -80,6 +84,14 @@ namespace ProjectDatabase
                     // folder stay in step.
                     Directory.Move(oldDir, newDir);
                     project.Name = newName;
+
+                    // Рецептуры хранят имя проекта: переписываем его во всех файлах ветвей
+                    foreach (var file in Directory.GetFiles(newDir, "*_recipes.json", SearchOption.AllDirectories))
+                    {
+                        var recipes = ProjectRecipeStorage.LoadFromCustomPath(file);
+                        recipes.ForEach(r => r.ProjectName = newName);
+                        ProjectRecipeStorage.SaveToCustomPath(file, recipes);
+                    }
                 }
 
 
@@ -176,6 +188,34 @@ namespace ProjectDatabase
 
             GC.Collect();
             GC.WaitForPendingFinalizers();
+        }
+
+        /// <summary>
+        /// Depth-first over VisualTreeHelper children. A brush is not a visual, so the brush each
+        /// element paints its background with is checked too. Null when nothing matches.
+        /// </summary>
+        private static T FindVisualChild<T>(DependencyObject parent) where T : class
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                var background = child switch
+                {
+                    Border border => border.Background,
+                    Panel panel => panel.Background,
+                    Control control => control.Background,
+                    _ => null
+                };
+                if (child is T found)
+                    return found;
+                if (background is T foundBrush)
+                    return foundBrush;
+
+                var result = FindVisualChild<T>(child);
+                if (result != null)
+                    return result;
+            }
+            return null;
         }
 
         private void LoadProjects()

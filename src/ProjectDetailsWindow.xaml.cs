@@ -15,15 +15,15 @@ namespace ProjectDatabase
         private readonly bool _isRootBranch;
 
         /// <summary>
-        /// isReadOnly is kept as _isRootBranch. True means this view gathers the recipes of all
-        /// sub-branches and shows the "Ветвь" column.
+        /// isRootBranch true means this view gathers the recipes of all sub-branches and shows the
+        /// "Ветвь" column.
         /// </summary>
-        public ProjectDetailsWindow(Project project, MainWindow mainWindow, bool isReadOnly)
+        public ProjectDetailsWindow(Project project, MainWindow mainWindow, bool isRootBranch)
         {
             InitializeComponent();
             _mainWindow = mainWindow;
             _project = project;
-            _isRootBranch = isReadOnly;
+            _isRootBranch = isRootBranch;
 
             // Recipes are loaded only when the project holds none, so a list already in memory is
             // reused without re-reading files. A branch with no file gets an empty list.
@@ -51,7 +51,8 @@ namespace ProjectDatabase
 
         /// <summary>
         /// A name like "A/B" maps to Projects/A/B/B_recipes.json under the app folder, and "A" maps
-        /// to Projects/A/A_recipes.json. Any other number of segments yields an empty string.
+        /// to the root branch's Projects/A/A/A_recipes.json. Any other number of segments yields an
+        /// empty string.
         /// </summary>
         private string BuildRecipePath(string projectOrBranchName)
         {
@@ -74,6 +75,7 @@ namespace ProjectDatabase
                 return System.IO.Path.Combine(
                     AppContext.BaseDirectory,
                     "Projects",
+                    parts[0],
                     parts[0],
                     parts[0] + "_recipes.json"
                 );
@@ -196,7 +198,7 @@ namespace ProjectDatabase
                 IsTotalRow = true
             });
 
-            var addWindow = new AddEditRecipeWindow(_project, newRecipe, isNew: true)
+            var addWindow = new AddEditRecipeWindow(_project, newRecipe, isEditMode: true)
                 
             {
                 Owner = this
@@ -218,13 +220,15 @@ namespace ProjectDatabase
         private void EditProject_Click(object sender, RoutedEventArgs e)
         {
             // This window closes before the edit dialog opens, so it never shows the renamed
-            // project. The main window applies the changes instead.
+            // project. The main window applies the changes to its own entry of the project
+            // ("P" of "P/B"), which the open views share.
             Close();
 
-            var editWindow = new EditProjectWindow(_project, _mainWindow);
+            var project = _mainWindow.Projects.FirstOrDefault(p => p.Name == _project.Name.Split('/')[0]) ?? _project;
+            var editWindow = new EditProjectWindow(project, _mainWindow);
             if (editWindow.ShowDialog() == true)
             {
-                _mainWindow.ApplyProjectChanges(_project, editWindow.NewProjectName, editWindow.TempCoverPath);
+                _mainWindow.ApplyProjectChanges(project, editWindow.NewProjectName, editWindow.TempCoverPath);
             }
             
         }

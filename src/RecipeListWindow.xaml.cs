@@ -121,9 +121,9 @@ namespace ProjectDatabase
         }
 
         /// <summary>
-        /// Paths come from the recipe's own ProjectName and BranchName, not from the selected tree
-        /// item. The branch file is rewritten first, and the recipe folder is deleted only when a
-        /// matching entry was found.
+        /// Paths come from the recipe's own ProjectName ("P" of "P/B") and BranchName, not from the
+        /// selected tree item. The branch file is rewritten first, and the recipe folder is deleted
+        /// only when a matching entry was found.
         /// </summary>
         private void DeleteRecipe_Click(object sender, RoutedEventArgs e)
         {
@@ -140,7 +140,7 @@ namespace ProjectDatabase
             try
             {
                 // 📁 Путь к папке проекта
-                var projectDir = Path.Combine(AppContext.BaseDirectory, "Projects", selectedRecipe.ProjectName, selectedRecipe.BranchName);
+                var projectDir = Path.Combine(AppContext.BaseDirectory, "Projects", selectedRecipe.ProjectName.Split('/')[0], selectedRecipe.BranchName);
 
                 // 📂 Путь к папке рецептуры
                 var recipeFolder = Path.Combine(projectDir, selectedRecipe.Name);
@@ -169,8 +169,9 @@ namespace ProjectDatabase
                     }
                 }
 
-                // 🔄 Обновляем отображение
-                LoadRecipesForBranch(new BranchNode { Name = selectedRecipe.BranchName });
+                // 🔄 Обновляем отображение выбранной в дереве ветви
+                if (BranchTreeView.SelectedItem is TreeViewItem item && item.Tag is BranchNode node)
+                    LoadRecipesForBranch(node);
             }
             catch (Exception ex)
             {
@@ -387,19 +388,20 @@ namespace ProjectDatabase
         }
 
         /// <summary>
-        /// Rename and Delete are disabled for nodes with no Parent. The items are looked up by
+        /// Rename and Delete are disabled for the root, the node with no ParentName. The node is the
+        /// selected one, since a right click selects its item first. The items are looked up by
         /// header text, which must match the XAML menu.
         /// </summary>
         private void BranchTreeView_ContextMenuOpening(object sender, ContextMenuEventArgs e)
         {
-            if (e.Source is TreeView tv && tv.ContextMenu is ContextMenu cm)
+            if (BranchTreeView.ContextMenu is ContextMenu cm)
             {
 
-                if (cm.PlacementTarget is TreeViewItem item && item.Tag is BranchNode node)
+                if (BranchTreeView.SelectedItem is TreeViewItem item && item.Tag is BranchNode node)
                 {
                     var renameItem = cm.Items.OfType<MenuItem>().FirstOrDefault(i => (string)i.Header == "Переименовать ветвь");
                     var deleteItem = cm.Items.OfType<MenuItem>().FirstOrDefault(i => (string)i.Header == "Удалить ветвь");
-                    bool isRootBranch = node.Parent == null;
+                    bool isRootBranch = string.IsNullOrEmpty(node.ParentName);
                     if (renameItem != null) renameItem.IsEnabled = !isRootBranch;
                     if (deleteItem != null) deleteItem.IsEnabled = !isRootBranch;
                 }
@@ -414,8 +416,18 @@ namespace ProjectDatabase
                 // Cancel returns an empty string, which like blank input leaves the name
                 // unchanged.
                 string newName = Interaction.InputBox("Введите новое название:", "Переименовать ветвь", node.Name);
-                if (!string.IsNullOrWhiteSpace(newName))
+                if (!string.IsNullOrWhiteSpace(newName) && newName != node.Name)
                 {
+                    // Папка ветви, её файл рецептур и BranchName в нём переименовываются вместе с узлом
+                    try
+                    {
+                        BranchStorage.RenameBranchFolder(_currentProject.Name, node.Name, newName);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show($"Ошибка при переименовании папки:\n{ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
                     node.Name = newName;
                     BranchStorage.SaveBranches(_currentProject.Name, _branches);
                     PopulateBranchTree();

@@ -65,6 +65,45 @@ namespace ProjectDatabase.Helpers
 
 
         /// <summary>
+        /// Renames branch folder Projects/&lt;project&gt;/&lt;old&gt;, then its recipes file, then the
+        /// BranchName stored in it. A failed folder move throws before anything else changes.
+        /// </summary>
+        public static void RenameBranchFolder(string projectName, string oldName, string newName)
+        {
+            // === 1. Переименовываем папку ветви ===
+            string projectFolder = Path.Combine(AppContext.BaseDirectory, "Projects", projectName);
+            string oldFolder = Path.Combine(projectFolder, oldName);
+            string newFolder = Path.Combine(projectFolder, newName);
+
+            if (Directory.Exists(oldFolder))
+            {
+                Directory.Move(oldFolder, newFolder);
+            }
+
+            // === 2. Обновляем имя файла с рецептурой ===
+            string oldRecipesFile = Path.Combine(newFolder, $"{oldName}_recipes.json");
+            string newRecipesFile = Path.Combine(newFolder, $"{newName}_recipes.json");
+
+            if (File.Exists(oldRecipesFile))
+            {
+                File.Move(oldRecipesFile, newRecipesFile);
+            }
+
+            // === 3. Обновляем содержимое файла (BranchName) ===
+            if (File.Exists(newRecipesFile))
+            {
+                var recipes = ProjectRecipeStorage.LoadFromCustomPath(newRecipesFile);
+                foreach (var recipe in recipes)
+                {
+                    // Each recipe stores its branch name, so the stored records must match the
+                    // renamed file and folder.
+                    recipe.BranchName = newName; // ← обновляем
+                }
+                ProjectRecipeStorage.SaveToCustomPath(newRecipesFile, recipes);
+            }
+        }
+
+        /// <summary>
         /// Expects a flat list with ParentName links; a duplicate Name makes ToDictionary throw,
         /// and a ParentName with no match leaves that node out of the result.
         /// </summary>

@@ -52,10 +52,9 @@ namespace ProjectDatabase.Helpers
                 {
                     string dirName = Path.GetFileName(dir);
 
-                    // Для папки с именем проекта берётся корневой файл рецептур
-                    string expectedRecipeFileName = dirName == projectName
-                        ? Path.Combine(projectPath, $"{projectName}_recipes.json")
-                        : Path.Combine(dir, $"{dirName}_recipes.json");
+                    // Корневая ветвь (папка с именем проекта) хранит рецептуры в своей папке,
+                    // как и остальные ветви
+                    string expectedRecipeFileName = Path.Combine(dir, $"{dirName}_recipes.json");
 
                     if (File.Exists(expectedRecipeFileName))
                     {

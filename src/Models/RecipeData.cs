@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Windows;
 using ClosedXML.Excel;
-using ProjectDatabase.UserControls;
 using System.Text.Json.Serialization;
-using ProjectDatabase.Windows;
 
 namespace ProjectDatabase.Models
 {

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ProjectDatabase
+{
+    public partial class App : Application
+    {
+    }
+}
