@@ -84,6 +84,10 @@ namespace ProjectDatabase
                     // folder stay in step.
                     Directory.Move(oldDir, newDir);
                     project.Name = newName;
+                    // Обложка переехала вместе с папкой
+                    if (project.ImagePath != null &&
+                        project.ImagePath.StartsWith(oldDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                        project.ImagePath = Path.Combine(newDir, project.ImagePath.Substring(oldDir.Length + 1));
 
                     // Рецептуры хранят имя проекта: переписываем его во всех файлах ветвей
                     foreach (var file in Directory.GetFiles(newDir, "*_recipes.json", SearchOption.AllDirectories))
@@ -95,8 +99,9 @@ namespace ProjectDatabase
                 }
 
 
-                // Удаляем старую обложку — с полной диагностикой
-                if (!string.IsNullOrWhiteSpace(project.ImagePath) &&
+                // Выбрана новая обложка — удаляем старую, с полной диагностикой
+                bool coverPicked = !string.IsNullOrEmpty(tempCoverPath) && File.Exists(tempCoverPath);
+                if (coverPicked && !string.IsNullOrWhiteSpace(project.ImagePath) &&
                     File.Exists(project.ImagePath))
                 {
                     // The file is read fully and closed, then finalizers run and there is a short
@@ -133,7 +138,7 @@ namespace ProjectDatabase
                     }
                 }
                 // === 2.1 Удаляем старую cover.png ===============================
-                if (!string.IsNullOrWhiteSpace(project.ImagePath) &&
+                if (coverPicked && !string.IsNullOrWhiteSpace(project.ImagePath) &&
                     File.Exists(project.ImagePath))
                 {
                     try { File.Delete(project.ImagePath); }
@@ -141,8 +146,7 @@ namespace ProjectDatabase
                 }
 
                 // === 2.2 Если выбрана новая картинка (TempCoverPath) ============
-                if (!string.IsNullOrEmpty(tempCoverPath) &&
-                    File.Exists(tempCoverPath))
+                if (coverPicked)
                 {
                     string ext = Path.GetExtension(tempCoverPath);
                     // The cover keeps the picked extension, so a .jpg pick becomes cover.jpg in
