@@ -338,7 +338,9 @@ namespace ProjectDatabase
 
             try
             {
-                string title = RecipeNameBox.Text.Trim();
+                // The recipe as it was opened, not the name now typed: an unsaved rename must not
+                // point the delete at another recipe.
+                string title = _currentRecipe.Name;
                 string safeFolderName = GetSafeFolderName(title);
 
                 string basePath = AppContext.BaseDirectory;
@@ -351,9 +353,7 @@ namespace ProjectDatabase
                 string recipeFolder = Path.Combine(basePath, "Projects", mainProjectName, branch, safeFolderName);
 
                 var recipes = ProjectRecipeStorage.LoadFromCustomPath(fullJsonPath);
-                // The match is only by the name now in the text box, so an edit of the name that
-                // was not saved makes the lookup miss, while the folder of that name, if present,
-                // is still deleted.
+                // The match is by name only, within the recipe's own branch file.
                 var recipeToDelete = recipes.FirstOrDefault(r => r.Name == title);
                 if (recipeToDelete != null)
                 {

@@ -194,8 +194,10 @@ namespace ProjectDatabase
 
                 RenderBranches();
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show($"Ошибка при загрузке ветвей:\n{ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                _branches ??= new List<BranchNode>();
             }
             PopulateBranchList();
         }
@@ -319,6 +321,12 @@ namespace ProjectDatabase
                 return;
             }
 
+            if (newName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            {
+                MessageBox.Show("Название ветви содержит недопустимые символы.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
             // Создаём новую ветвь
             var newBranch = new BranchNode
             {
@@ -434,15 +442,9 @@ namespace ProjectDatabase
                         // Удаляем рецептуру и другие данные ветви
                         var projectPath = Path.Combine(AppContext.BaseDirectory, "Projects");
                         var projectName = _project.Name;
-                        var branchName = control.Branch.Name;
 
-                        // Путь к папке ветви
-                        var branchFolder = Path.Combine(projectPath, projectName, branchName);
-
-                        if (Directory.Exists(branchFolder))
-                        {
-                            Directory.Delete(branchFolder, true); // Удаляем всё, включая вложенные файлы
-                        }
+                        // Папки ветви и всех её подветвей, со всем содержимым
+                        BranchStorage.DeleteBranchFolders(projectName, control.Branch);
 
                         // Удаляем корневую папку загрузки (если пустая)
                         var uploadFolder = Path.Combine(projectPath, projectName, "UploadFiles");
@@ -563,19 +565,17 @@ namespace ProjectDatabase
         {
             // 1. Загружаем структуру ветвей
             var branches = BranchStorage.LoadBranches(_project.Name);
-            // Only the top-level entries of the reloaded tree are read here; their children are
-            // not visited.
+            // Every branch of the reloaded tree is read, sub-branches at any depth included.
             List<RecipeData> allRecipes = new List<RecipeData>();
+            IEnumerable<BranchNode> WithChildren(BranchNode b) => b.Children.SelectMany(WithChildren).Prepend(b);
 
             // 2. Собираем рецептуры ветвей
-            foreach (var branch in branches)
+            foreach (var branch in branches.SelectMany(WithChildren))
             {
                 string branchName = branch.Name;
-                // A branch whose name equals the project name keeps its recipes in the project
-                // folder itself, not in a subfolder.
-                string folderPath = _project.Name == branchName
-                    ? Path.Combine(AppContext.BaseDirectory, "Projects", _project.Name)
-                    : Path.Combine(AppContext.BaseDirectory, "Projects", _project.Name, branchName);
+                // Every branch folder, the root's (named like the project) included, lies directly
+                // in the project folder.
+                string folderPath = Path.Combine(AppContext.BaseDirectory, "Projects", _project.Name, branchName);
 
                 var recipesFile = Path.Combine(folderPath, $"{branchName}_recipes.json");
                 if (File.Exists(recipesFile))
@@ -688,7 +688,9 @@ namespace ProjectDatabase
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             _currentZoom = this.ZoomTransform.ScaleX; // Сохраняем зум
-            BranchStorage.SaveBranches(_project.Name, _branches);
+            // Пустой список бывает только после ошибки загрузки: файл ветвей не перезаписывается
+            if (_branches.Count > 0)
+                BranchStorage.SaveBranches(_project.Name, _branches);
         }
 
         private void DrawAllLinesAfterLayout()
@@ -855,6 +857,7 @@ namespace ProjectDatabase
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
+            _lineUpdateTimer.Stop();
             // Сохраняем позицию камеры при закрытии
             SaveScrollPosition();
 

@@ -133,7 +133,11 @@ namespace ProjectDatabase
                 totalRow.Mass = Math.Round(totalMass, 3);
                 totalRow.Cost = Math.Round(totalCost, 1);
             }
-            ComponentDataGrid.Items.Refresh();
+            // Refresh throws while a row edit is still open (another cell of the same row was
+            // entered); the totals then show at the next call after that row is committed.
+            var view = (System.ComponentModel.IEditableCollectionView)ComponentDataGrid.Items;
+            if (!view.IsEditingItem && !view.IsAddingNew)
+                ComponentDataGrid.Items.Refresh();
         }
     }
 }

@@ -24,6 +24,8 @@ namespace ProjectDatabase
             {
                 // 1. вычисляем оптимальный масштаб
                 AdjustWindowSizeToImage(imageSource);
+                // Layout is brought up to the new size first, so the viewport is the resized one.
+                UpdateLayout();
 
                 // 2. центрируем фото в ScrollViewer
                 ScrollViewer.ScrollToHorizontalOffset((ScrollViewer.ExtentWidth - ScrollViewer.ViewportWidth) / 2);

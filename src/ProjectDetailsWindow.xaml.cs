@@ -114,6 +114,7 @@ namespace ProjectDatabase
                 .Select((r, index) => new RecipeView
                 {
                     Number = index + 1,
+                    Recipe = r,
                     RecipeTitle = r.Name,
                     KR = CheckboxKR.IsChecked == true ? r.KR?.ToString("F2") ?? "" : null,
                     Modulus = CheckboxModulus.IsChecked == true ? r.Modulus?.ToString("F2") ?? "" : null,
@@ -162,8 +163,8 @@ namespace ProjectDatabase
         {
             if (RecipeTable.SelectedItem is RecipeView selectedView)
             {
-                // Ищем исходную рецептуру по имени
-                var selectedItem = _allRecipes?.FirstOrDefault(r => r.Name == selectedView.RecipeTitle);
+                // Исходная рецептура строки: имя может повторяться в разных ветвях
+                var selectedItem = selectedView.Recipe;
                 if (selectedItem == null) return;
 
                 var editWindow = new AddEditRecipeWindow(_project, selectedItem, false) { Owner = this };
@@ -261,6 +262,7 @@ namespace ProjectDatabase
     public class RecipeView
     {
         public int Number { get; set; }
+        public RecipeData Recipe { get; set; }
         public string RecipeTitle { get; set; }
         public string? KR { get; set; }
         public string? Modulus { get; set; }

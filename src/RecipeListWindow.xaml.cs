@@ -247,11 +247,19 @@ namespace ProjectDatabase
         }
 
         /// <summary>
-        /// Replaces the in-memory tree from storage and rebuilds the view.
+        /// Replaces the in-memory tree from storage and rebuilds the view; a file that can't be
+        /// read is reported and the tree held so far stays.
         /// </summary>
         private void LoadBranches()
         {
-            _branches = BranchStorage.LoadBranches(_currentProject.Name);
+            try
+            {
+                _branches = BranchStorage.LoadBranches(_currentProject.Name);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Ошибка при загрузке ветвей:\n{ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             PopulateBranchTree();
         }
 
@@ -335,6 +343,19 @@ namespace ProjectDatabase
                 string name = Interaction.InputBox("Введите название подветви:", "Добавить ветвь", "");
                 if (!string.IsNullOrWhiteSpace(name))
                 {
+                    // Папка ветви названа её именем: имя должно годиться для папки и не повторяться
+                    if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+                    {
+                        MessageBox.Show("Название ветви содержит недопустимые символы.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
+                    bool IsNameUsed(List<BranchNode> nodes) => nodes.Any(n => n.Name == name || IsNameUsed(n.Children));
+                    if (IsNameUsed(_branches))
+                    {
+                        MessageBox.Show("Ветвь с таким именем уже существует!", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
+
                     // The child is drawn 50 units right of and below its parent, e.g. a parent at
                     // (100, 40) gives (150, 90).
                     var newNode = new BranchNode
@@ -345,23 +366,9 @@ namespace ProjectDatabase
                     };
                     parentNode.Children.Add(newNode);
 
-                    // 1) Если родитель — корневая ветвь (parentNode.Parent == null),
-                    //    то новая папка создаётся прямо в Projects/<Project>/  
-                    //    Если родитель — обычная ветвь, то папка создаётся в Projects/<Project>/<Parent>/
-                    string newDirPath;
-                    // Folders go at most two levels deep. A child of a non-root branch goes under
-                    // Projects/<project>/<parent name>/, using the parent's name alone rather than
-                    // its full path.
-                    if (parentNode.Parent == null)
-                    {
-                        // Значит, parentNode — корень, новая ветвь идёт в Projects/<Project>/<#BranchName>  
-                        newDirPath = Path.Combine(ProjectPath, newNode.Name);
-                    }
-                    else
-                    {
-                        // parentNode — это обычная ветвь, новая папка идёт в Projects/<Project>/<Parent>/<NewBranch>
-                        newDirPath = Path.Combine(ProjectPath, parentNode.Name, newNode.Name);
-                    }
+                    // 1) Папка ветви создаётся прямо в Projects/<Project>/ на любой глубине дерева:
+                    //    там её рецептуры сохраняются и читаются
+                    string newDirPath = Path.Combine(ProjectPath, newNode.Name);
 
                     if (!Directory.Exists(newDirPath))
                     {
@@ -371,7 +378,7 @@ namespace ProjectDatabase
 
                     // 2) Создать пустой файл рецептов внутри новой папки, чтобы _recipes.json всегда находился там же  
                     var newFilePath = Path.Combine(newDirPath, newNode.Name + "_recipes.json");
-                    // An existing file is kept, so adding a branch with an existing name keeps the
+                    // An existing file is kept, so a folder left on disk under this name keeps the
                     // recipes already stored there.
                     if (!File.Exists(newFilePath))
                     {
@@ -457,14 +464,9 @@ namespace ProjectDatabase
                     // 🔥 Удаляем папку ветви
                     try
                     {
-                        var projectFolder = Path.Combine(AppContext.BaseDirectory, "Projects", _currentProject.Name);
-                        // The folder is looked up by branch name directly under the project
-                        // folder.
-                        var branchPath = Path.Combine(projectFolder, node.Name);
-                        if (Directory.Exists(branchPath))
-                        {
-                            Directory.Delete(branchPath, true);
-                        }
+                        // Folders of the branch and of its sub-branches, each directly under the
+                        // project folder.
+                        BranchStorage.DeleteBranchFolders(_currentProject.Name, node);
                     }
                     catch (Exception ex)
                     {

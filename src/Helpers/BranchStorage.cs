@@ -104,6 +104,20 @@ namespace ProjectDatabase.Helpers
         }
 
         /// <summary>
+        /// Deletes the folder of a branch and those of all its sub-branches, with everything in
+        /// them; every branch folder lies directly under Projects/&lt;project&gt;.
+        /// </summary>
+        public static void DeleteBranchFolders(string projectName, BranchNode branch)
+        {
+            string branchFolder = Path.Combine(AppContext.BaseDirectory, "Projects", projectName, branch.Name);
+            if (Directory.Exists(branchFolder))
+                Directory.Delete(branchFolder, true);
+
+            foreach (var child in branch.Children)
+                DeleteBranchFolders(projectName, child);
+        }
+
+        /// <summary>
         /// Expects a flat list with ParentName links; a duplicate Name makes ToDictionary throw,
         /// and a ParentName with no match leaves that node out of the result.
         /// </summary>

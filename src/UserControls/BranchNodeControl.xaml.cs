@@ -105,11 +105,13 @@ namespace ProjectDatabase.UserControls
         }
 
         /// <summary>
-        /// Branch.X and Branch.Y are written only on release; during MouseMove only the control
-        /// moves.
+        /// Branch.X and Branch.Y are written only on release of a drag begun on this control;
+        /// during MouseMove only the control moves.
         /// </summary>
         private void BranchNodeControl_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
+            if (!isDragging)
+                return;
             isDragging = false;
             ReleaseMouseCapture();
 
