@@ -21,9 +21,9 @@ namespace ProjectDatabase
         {
             // SelectedIndex is -1 when no table is chosen, which gives 0 here and fails the range
             // check. The three combo items map to tables 1–3.
-            int selectedTableIndex = TableSelector.SelectedIndex + 1; // 1, 2 или 3
+            int tableNumber = TableSelector.SelectedIndex + 1; // 1, 2 или 3
 
-            if (selectedTableIndex < 1 || selectedTableIndex > 3)
+            if (tableNumber < 1 || tableNumber > 3)
             {
                 MessageBox.Show("Пожалуйста, выберите таблицу перед загрузкой файла.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -40,7 +40,7 @@ namespace ProjectDatabase
                 try
                 {
                     // The parser takes the 1-based table number, not the combo index.
-                    var result = ExcelRecipeParser.ParseFromFile(dialog.FileName, selectedTableIndex);
+                    var result = ExcelRecipeParser.ParseFromFile(dialog.FileName, tableNumber);
                     ParsedComponents = result.Components;
                     ParsedRecipeName = result.RecipeName;
 

@@ -14,7 +14,7 @@ namespace ProjectDatabase.Helpers
         /// Парсит таблицу рецептуры с указанным номером из Excel-файла (листы "Рецептура" и "Заявка").
         /// Столбцы таблицы выбираются по её номеру.
         /// </summary>
-        public static ParsedRecipeResult ParseFromFile(string filePath,Int32 tableNumber)
+        public static ParsedRecipeResult ParseFromFile(string filePath, int tableNumber)
         {
             var recipe = new ParsedRecipeResult
             {
@@ -25,44 +25,42 @@ namespace ProjectDatabase.Helpers
             using var stream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var workbook = new XLWorkbook(stream);
 
-            var sheetRus = workbook.Worksheet("Рецептура");
-            var sheetEng = workbook.Worksheet("Заявка");
+            var recipeSheet = workbook.Worksheet("Рецептура");
+            var requestSheet = workbook.Worksheet("Заявка");
 
-       
-                // Table 1 takes its name from F7, table 2 from F8, table 3 from F9.
-                int startRow = 6 + tableNumber;
-                recipe.RecipeName = sheetEng.Cell($"F{startRow}").GetString();
+            // Table 1 takes its name from F7, table 2 from F8, table 3 from F9.
+            int nameRow = 6 + tableNumber;
+            recipe.RecipeName = requestSheet.Cell($"F{nameRow}").GetString();
 
-                // Параметры столбцов зависят от номера таблицы
-                string colComp = tableNumber switch { 1 => "E", 2 => "L", 3 => "S", _ => throw new ArgumentException("Недопустимый номер таблицы") };
-                string colPhr = tableNumber switch { 1 => "F", 2 => "M", 3 => "T", _ => "" };
-                string colMass = tableNumber switch { 1 => "G", 2 => "N", 3 => "U", _ => "" };
-                string colCost = tableNumber switch { 1 => "I", 2 => "P", 3 => "W", _ => "" };
+            // Параметры столбцов зависят от номера таблицы
+            string colComp = tableNumber switch { 1 => "E", 2 => "L", 3 => "S", _ => throw new ArgumentException("Недопустимый номер таблицы") };
+            string colPhr = tableNumber switch { 1 => "F", 2 => "M", 3 => "T", _ => "" };
+            string colMass = tableNumber switch { 1 => "G", 2 => "N", 3 => "U", _ => "" };
+            string colCost = tableNumber switch { 1 => "I", 2 => "P", 3 => "W", _ => "" };
 
-                // Always reads rows 5–19, so the result always has 15 components, Index 1 to 15,
-                // even when cells are blank.
-                for (int row = 5; row <= 19; row++)
+            // Always reads rows 5–19, so the result always has 15 components, Index 1 to 15,
+            // even when cells are blank.
+            for (int row = 5; row <= 19; row++)
+            {
+                string component = recipeSheet.Cell($"{colComp}{row}").GetString().Trim();
+
+                double? phr = GetNullableDouble(recipeSheet.Cell($"{colPhr}{row}").GetString());
+                double? mass = GetNullableDouble(recipeSheet.Cell($"{colMass}{row}").GetString());
+                double? cost = GetNullableDouble(recipeSheet.Cell($"{colCost}{row}").GetString());
+
+                // Blank or unreadable cells become 0, not null. Example: " 12,345" in the PHR
+                // column gives 12.35.
+                recipe.Components.Add(new ComponentItem
                 {
-                    string component = sheetRus.Cell($"{colComp}{row}").GetString().Trim();
+                    Index = row - 4,
+                    Component = component,
+                    Phr = Math.Round(phr ?? 0, 2),
+                    Mass = Math.Round(mass ?? 0, 3),
+                    Cost = Math.Round(cost ?? 0, 1),
+                });
+            }
 
-                    double? phr = GetNullableDouble(sheetRus.Cell($"{colPhr}{row}").GetString());
-                    double? mass = GetNullableDouble(sheetRus.Cell($"{colMass}{row}").GetString());
-                    double? cost = GetNullableDouble(sheetRus.Cell($"{colCost}{row}").GetString());
-
-                    // Blank or unreadable cells become 0, not null. Example: " 12,345" in the PHR
-                    // column gives 12.35.
-                    recipe.Components.Add(new ComponentItem
-                    {
-                        Index = row - 4,
-                        Component = component,
-                        Phr = Math.Round(phr ?? 0, 2),
-                        Mass = Math.Round(mass ?? 0, 3),
-                        Cost = Math.Round(cost ?? 0, 1),
-                    });
-                }
-
-                return recipe;
-            
+            return recipe;
         }
 
         private static double? GetNullableDouble(string value)

@@ -16,20 +16,20 @@ namespace ProjectDatabase.Tests
         private static string RecipeWorkbook()
         {
             using var workbook = new XLWorkbook();
-            var rus = workbook.AddWorksheet("Рецептура");
-            var eng = workbook.AddWorksheet("Заявка");
-            eng.Cell("F7").Value = "Таблица 1";
-            eng.Cell("F8").Value = "KR-2";
+            var recipeSheet = workbook.AddWorksheet("Рецептура");
+            var requestSheet = workbook.AddWorksheet("Заявка");
+            requestSheet.Cell("F7").Value = "Таблица 1";
+            requestSheet.Cell("F8").Value = "KR-2";
             for (int row = 5; row <= 19; row++)
             {
-                rus.Cell($"E{row}").Value = "чужой";
-                rus.Cell($"L{row}").Value = $"Компонент {row}";
-                rus.Cell($"M{row}").Value = row;
-                rus.Cell($"N{row}").Value = row / 10.0;
-                rus.Cell($"P{row}").Value = row * 2;
+                recipeSheet.Cell($"E{row}").Value = "чужой";
+                recipeSheet.Cell($"L{row}").Value = $"Компонент {row}";
+                recipeSheet.Cell($"M{row}").Value = row;
+                recipeSheet.Cell($"N{row}").Value = row / 10.0;
+                recipeSheet.Cell($"P{row}").Value = row * 2;
             }
-            rus.Cell("M5").Value = "12,346";
-            rus.Cell("N6").Value = "";
+            recipeSheet.Cell("M5").Value = "12,346";
+            recipeSheet.Cell("N6").Value = "";
             return SaveWorkbook(workbook);
         }
 
