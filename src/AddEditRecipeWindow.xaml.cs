@@ -47,10 +47,7 @@ namespace ProjectDatabase
 
             if (!string.IsNullOrEmpty(recipeToLoad.PhotoPath))
             {
-                // Path.Combine with a single element returns that element, so this is simply the
-                // application folder.
-                var appDir = new[] { AppContext.BaseDirectory };
-                var fullPath = Path.Combine(Path.Combine(appDir), recipeToLoad.PhotoPath);
+                var fullPath = Path.Combine(AppContext.BaseDirectory, recipeToLoad.PhotoPath);
                 if (File.Exists(fullPath))
                 {
                     BitmapImage bitmap = new BitmapImage();
@@ -87,8 +84,6 @@ namespace ProjectDatabase
             // collection.
             FilesTable.ItemsSource = null;
             FilesTable.ItemsSource = Files;
-
-            _currentRecipe.AttachedFiles = recipeToLoad.AttachedFiles;
 
             RecipeComponentsTable.SetComponents(recipeToLoad.Components ?? new List<ComponentItem>());
             ToggleEditMode(isEditMode);
@@ -148,7 +143,7 @@ namespace ProjectDatabase
         {
             // The check runs on each typed piece of text, so any input with at least one digit,
             // comma or dot gets through; the handler does not see pasted text.
-            e.Handled = !System.Text.RegularExpressions.Regex.IsMatch(e.Text, @"[\d,.]");
+            e.Handled = !Regex.IsMatch(e.Text, @"[\d,.]");
         }
 
 
@@ -441,7 +436,7 @@ namespace ProjectDatabase
             {
                 foreach (var file in dialog.FileNames)
                 {
-                    Files.Add(new FileItem { FileName = System.IO.Path.GetFileName(file), FilePath = file });
+                    Files.Add(new FileItem { FileName = Path.GetFileName(file), FilePath = file });
                 }
                 FilesTable.ItemsSource = null;
                 FilesTable.ItemsSource = Files;
@@ -510,10 +505,9 @@ namespace ProjectDatabase
         }
         private string GetRelativePath(string fullPath)
         {
-            string basePath = System.IO.Path.Combine(new[] { AppContext.BaseDirectory });
             // Backslashes become forward slashes so stored paths look alike; e.g.
             // <base>\Projects\P\P\R\a.png is stored as "Projects/P/P/R/a.png".
-            return System.IO.Path.GetRelativePath(basePath, fullPath).Replace('\\', '/');
+            return Path.GetRelativePath(AppContext.BaseDirectory, fullPath).Replace('\\', '/');
         }
     }
 }
