@@ -16,7 +16,7 @@ namespace ProjectDatabase
         /// Stored in viewmode.config as "list" or "tree". A missing file or any other text means
         /// tree.
         /// </summary>
-        private bool _useListView = false; // ✅ 0 = дерево, 1 = список отдельных строк
+        private bool _useListView = false; // ✅ false = дерево, true = список отдельных строк
         /// <summary>
         /// Relative paths resolve against the working directory, while the Projects folder is taken
         /// from AppContext.BaseDirectory.
@@ -29,11 +29,6 @@ namespace ProjectDatabase
             InitializeComponent();
             // Window_Loaded calls LoadProjects again, so the list is read twice at startup.
             LoadProjects(); // ← загружаем список проектов
-
-
-
-
-
 
             // При закрытии главного окна — закрыть все остальные
             this.Closed += MainWindow_Closed;
@@ -248,9 +243,8 @@ namespace ProjectDatabase
                     // image.
                     foreach (var dir in Directory.GetDirectories(projectsFolder))
                     {
-                        var name = System.IO.Path.GetFileName(dir);
-                        var image = "Images/default.png";
-                        Projects.Add(new Project { Name = name, ImagePath = image });
+                        var name = Path.GetFileName(dir);
+                        Projects.Add(new Project { Name = name, ImagePath = "Images/default.png" });
                     }
                 }
             }
@@ -306,7 +300,7 @@ namespace ProjectDatabase
             if (sender is Button btn && btn.DataContext is Project proj)
             {
                 // Скрываем меню
-                ProjectDatabase.Helpers.NavigationHelper.HideMainWindow();
+                NavigationHelper.HideMainWindow();
 
                 // Both views open modally after the main window is hidden. Showing it again is
                 // left to the opened window.
@@ -321,13 +315,13 @@ namespace ProjectDatabase
                     win.ShowDialog();
                 }
             }
-        }    
+        }
 
         private void TreeViewButton_Click(object sender, RoutedEventArgs e)
-        {       
-                _useListView = false; // дерево
+        {
+            _useListView = false; // дерево
 
-                UpdateModeButtons();
+            UpdateModeButtons();
             // ⬇ Сохраняем режим в файл
             File.WriteAllText(ModeSaveFile, _useListView ? "list" : "tree");
         }
@@ -335,10 +329,9 @@ namespace ProjectDatabase
 
         private void ListViewButton_Click(object sender, RoutedEventArgs e)
         {
-            
-                _useListView = true; // список
+            _useListView = true; // список
 
-                UpdateModeButtons();
+            UpdateModeButtons();
             // ⬇ Сохраняем режим в файл
             File.WriteAllText(ModeSaveFile, _useListView ? "list" : "tree");
         }
