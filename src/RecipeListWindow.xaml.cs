@@ -56,7 +56,7 @@ namespace ProjectDatabase
             // Найти TreeViewItem, который был под мышью
             DependencyObject original = e.OriginalSource as DependencyObject;
             while (original != null && !(original is TreeViewItem))
-                original = System.Windows.Media.VisualTreeHelper.GetParent(original);
+                original = VisualTreeHelper.GetParent(original);
 
             if (original is TreeViewItem item)
             {
@@ -127,8 +127,7 @@ namespace ProjectDatabase
         /// </summary>
         private void DeleteRecipe_Click(object sender, RoutedEventArgs e)
         {
-            var selectedItem = RecipeGrid.SelectedItem;
-            if (selectedItem is not RecipeData selectedRecipe)
+            if (RecipeGrid.SelectedItem is not RecipeData selectedRecipe)
             {
                 MessageBox.Show("Пожалуйста, выберите рецептуру для удаления.", "Внимание", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -329,7 +328,7 @@ namespace ProjectDatabase
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
-            var main = System.Windows.Application.Current.MainWindow;
+            var main = Application.Current.MainWindow;
             if (main != null && !main.IsVisible)
             {
                 main.Show();
