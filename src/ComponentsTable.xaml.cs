@@ -7,7 +7,7 @@ using System.Windows.Input;
 
 namespace ProjectDatabase
 {
-    public partial class ComponentsTable : System.Windows.Controls.UserControl
+    public partial class ComponentsTable : UserControl
     {
         public ObservableCollection<ComponentItem> Components { get; set; }
 

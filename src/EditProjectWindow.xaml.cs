@@ -2,8 +2,6 @@ using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Media.Imaging;
 
-
-
 namespace ProjectDatabase
 {
     public partial class EditProjectWindow : Window
@@ -93,12 +91,5 @@ namespace ProjectDatabase
             DialogResult = true;
             Close();
         }
-
-
-
-
-
-
-
     }
 }

@@ -200,7 +200,6 @@ namespace ProjectDatabase
             });
 
             var addWindow = new AddEditRecipeWindow(_project, newRecipe, isEditMode: true)
-                
             {
                 Owner = this
             };
