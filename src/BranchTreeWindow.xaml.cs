@@ -307,7 +307,7 @@ namespace ProjectDatabase
 
         private void AddSubBranch(BranchNodeControl parentControl)
         {
-            string newName = Microsoft.VisualBasic.Interaction.InputBox(
+            string newName = Interaction.InputBox(
                 "Введите название новой подветви:",
                 "Добавить ветвь",
                 "Новая ветвь");
@@ -363,7 +363,7 @@ namespace ProjectDatabase
         private void RenameBranch(BranchNodeControl control)
         {
             string oldName = control.Branch.Name;
-            string newName = Microsoft.VisualBasic.Interaction.InputBox(
+            string newName = Interaction.InputBox(
                 "Новое название ветви:",
                 "Переименовать",
                 oldName);
@@ -654,7 +654,7 @@ namespace ProjectDatabase
 
             if (isRoot)
             {
-                recipes = ProjectRecipeStorage.LoadRecipesForProject(projectName); // Index.json + корневая
+                recipes = ProjectRecipeStorage.LoadRecipesForProject(projectName); // все файлы рецептур проекта
             }
             else
             {
